@@ -9,7 +9,7 @@ namespace ValheimWayfinder {
         /// start, and the last must end the value unless the pattern ends in '*'. For example,
         /// "Greyd*" matches "Greydwarf_Elite"; a null value counts as empty.
         /// </summary>
-        static bool Matches(string pattern,string value){ var parts=(pattern??"*").Split('*'); int start=0; for(int i=0;i<parts.Length;i++){ if(parts[i].Length==0)continue; var index=(value??"").IndexOf(parts[i],start,StringComparison.OrdinalIgnoreCase); if(index<0||(i==0&&!string.IsNullOrEmpty(parts[i])&&index!=0))return false; start=index+parts[i].Length; } return parts[parts.Length-1].Length==0||start==(value??"").Length; }
+        static bool Matches(string pattern,string value){ var parts=(pattern??"*").Split('*'); int start=0; for(int i=0;i<parts.Length;i++){ if(parts[i].Length==0)continue; var index=i>0&&i==parts.Length-1?(value??"").LastIndexOf(parts[i],StringComparison.OrdinalIgnoreCase):(value??"").IndexOf(parts[i],start,StringComparison.OrdinalIgnoreCase); if(index<start||(i==0&&!string.IsNullOrEmpty(parts[i])&&index!=0))return false; start=index+parts[i].Length; } return parts[parts.Length-1].Length==0||start==(value??"").Length; }
         public void Clear(){ last.Clear(); }
         /// <summary>
         /// Disabled or invalid rules are skipped. Ship-anchored rules are skipped while not aboard

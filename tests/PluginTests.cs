@@ -91,7 +91,7 @@ namespace ValheimWayfinder.Tests {
         public void RareAlertsComeOncePerTargetAndForRaids() {
             var world = Game.Example();
             var raid = world["raid"];
-            world.Remove("raid"); world.Remove("leviathans");
+            world.Remove("raid"); world["leviathans"][0]["left"] = true;
             world["creatures"] = new JArray(world["creatures"].Where(c => new[] { "Boar", "Wolf" }.Contains((string)c["prefab"])));
             ((JArray)world["creatures"]).Add(JObject.Parse("{'zdo':16,'prefab':'Boar','name':'Boar','level':2,'x':1520,'z':320,'faction':'AnimalsVeg'}"));
             using var game = new Game(world);
