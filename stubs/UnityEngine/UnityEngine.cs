@@ -19,7 +19,7 @@ namespace UnityEngine {
         internal static readonly List<Component> Scene = new List<Component>();
         readonly int id = ++lastId;
         bool destroyed;
-        public virtual string name { get; set; }
+        public string name { get; set; }
         public int GetInstanceID() { return id; }
         /// <summary>
         /// False for null and for a destroyed object, as in Unity.
@@ -71,7 +71,6 @@ namespace UnityEngine {
     public class Component : Object {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
     }
     public sealed class Transform : Component { public Vector3 position { get; set; } public Vector3 eulerAngles { get; set; } }
@@ -122,7 +121,6 @@ namespace UnityEngine {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0, 0, 0);
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
     public struct Color {
         public float r, g, b, a;
