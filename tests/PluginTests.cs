@@ -13,7 +13,11 @@ namespace ValheimWayfinder.Tests {
     /// One test a job, through the plugin in the stand-in world.
     /// </summary>
     public class PluginTests {
-        static JObject Records(Game game) { return new JObject(game.Get("/api/visibility")["records"].Select(r => new JProperty((string)r["id"], r))); }
+        /// <summary>
+        /// The records of one visibility feed, by id.
+        /// </summary>
+        static JObject Records(JToken feed) { return new JObject(feed["records"].Select(r => new JProperty((string)r["id"], r))); }
+        static JObject Records(Game game) { return Records(game.Get("/api/visibility")); }
         static JArray Events(Game game) { return (JArray)game.Get("/api/alerts")["events"]; }
 
         [Fact]
@@ -84,7 +88,8 @@ namespace ValheimWayfinder.Tests {
             using var game = new Game(world);
             var resources = game.Get("/api/resources")["resources"];
             Assert.Equal("Copper deposit", (string)resources.Single()["name"]);
-            Assert.Equal(("depleted", "partly mined"), ((string)Records(game)["zdo:1:61"]["state"], (string)Records(game)["zdo:1:60"]["state"]));
+            var records = Records(game);
+            Assert.Equal(("depleted", "partly mined"), ((string)records["zdo:1:61"]["state"], (string)records["zdo:1:60"]["state"]));
         }
 
         [Fact]
@@ -152,7 +157,7 @@ namespace ValheimWayfinder.Tests {
         public void VisibilityFeedRecordsTheBaseCrewAndSailing() {
             using var game = new Game(Game.Example());
             var feed = game.Get("/api/visibility");
-            var records = Records(game);
+            var records = Records(feed);
             Assert.Equal(0.6f, (float)records["zdo:1:20"]["health"]);
             Assert.Equal((0.6f, 1), ((float)records["zdo:1:21"]["fuel"], (int)records["zdo:1:21"]["burning"]));
             Assert.Equal(1, (int)records["zdo:1:22"]["portal"]);
@@ -212,7 +217,8 @@ namespace ValheimWayfinder.Tests {
             game.Restart();
             game.Frames(2);
             var feed = game.Get("/api/visibility");
-            Assert.All(new[] { "zdo:1:20", "zdo:1:30", "zdo:1:60" }, id => Assert.Equal("remembered", (string)Records(game)[id]["source"]));
+            var records = Records(feed);
+            Assert.All(new[] { "zdo:1:20", "zdo:1:30", "zdo:1:60" }, id => Assert.Equal("remembered", (string)records[id]["source"]));
             Assert.Equal(("w1", "zdo:1:30"), ((string)feed["watches"].Single()["id"], (string)feed["trackedBoatId"]));
         }
 
@@ -222,8 +228,10 @@ namespace ValheimWayfinder.Tests {
             game.World["pieces"] = new JArray(game.World["pieces"].Where(p => (int)p["zdo"] != 20));
             game.Apply();
             game.Frames(2);
-            Assert.Equal((true, "removed"), ((bool)Records(game)["zdo:1:20"]["removed"], (string)Records(game)["zdo:1:20"]["state"]));
-            Assert.Contains(game.Get("/api/visibility")["changes"], c => (string)c["subjectId"] == "zdo:1:20" && (string)c["kind"] == "removed");
+            var feed = game.Get("/api/visibility");
+            var workbench = Records(feed)["zdo:1:20"];
+            Assert.Equal((true, "removed"), ((bool)workbench["removed"], (string)workbench["state"]));
+            Assert.Contains(feed["changes"], c => (string)c["subjectId"] == "zdo:1:20" && (string)c["kind"] == "removed");
         }
 
         [Fact]
