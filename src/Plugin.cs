@@ -1130,6 +1130,8 @@ namespace ValheimWayfinder {
                 c.Response.ContentLength64 = data.Length;
                 c.Response.OutputStream.Write(data, 0, data.Length);
             } catch {
+                // A failed request, such as one whose body is not UTF-8, is answered 500, not 200.
+                try { c.Response.StatusCode = 500; } catch { }
             } finally {
                 // The response is always closed, even after an exception, so the client is not
                 // left waiting.

@@ -276,6 +276,11 @@ namespace ValheimWayfinder.Tests {
             Assert.Equal(HttpStatusCode.Forbidden, post(origin, null, "application/json", Guid.NewGuid().ToString()));
             Assert.Equal(HttpStatusCode.UnsupportedMediaType, post(origin, token, "text/plain", Guid.NewGuid().ToString()));
             Assert.Equal(HttpStatusCode.BadRequest, post(origin, token, "application/json", null));
+            var latin1 = game.Send(HttpMethod.Post, "/api/alerts/settings", null, r => {
+                r.Headers.Add("Origin", origin); r.Headers.Add("X-Wayfinder-Token", token); r.Headers.Add("X-Wayfinder-Request", Guid.NewGuid().ToString());
+                r.Content = new ByteArrayContent(new byte[] { (byte)'{', 0xf6, (byte)'}' }); r.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+            });
+            Assert.Equal(HttpStatusCode.InternalServerError, latin1.StatusCode);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, game.Send(HttpMethod.Get, "/api/pins/import").StatusCode);
             var options = game.Send(HttpMethod.Options, "/api/pins/import", null, r => r.Headers.Add("Origin", origin));
             Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
