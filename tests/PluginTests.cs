@@ -268,19 +268,16 @@ namespace ValheimWayfinder.Tests {
         public void RequestsAreGuarded() {
             using var game = new Game(Game.Example());
             string token = (string)game.Get("/api/state")["pinWriteToken"], origin = "http://127.0.0.1:" + game.Port;
-            Func<string, string, string, string, HttpStatusCode> post = (from, key, type, id) => game.Send(HttpMethod.Post, "/api/alerts/settings", "{}", r => {
+            Func<string, string, string, string, byte[], HttpStatusCode> post = (from, key, type, id, body) => game.Send(HttpMethod.Post, "/api/alerts/settings", null, r => {
                 r.Headers.Add("Origin", from); if (key != null) r.Headers.Add("X-Wayfinder-Token", key); if (id != null) r.Headers.Add("X-Wayfinder-Request", id);
-                r.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(type);
+                r.Content = new ByteArrayContent(body); r.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(type);
             }).StatusCode;
-            Assert.Equal(HttpStatusCode.Forbidden, post("https://elsewhere.example", token, "application/json", Guid.NewGuid().ToString()));
-            Assert.Equal(HttpStatusCode.Forbidden, post(origin, null, "application/json", Guid.NewGuid().ToString()));
-            Assert.Equal(HttpStatusCode.UnsupportedMediaType, post(origin, token, "text/plain", Guid.NewGuid().ToString()));
-            Assert.Equal(HttpStatusCode.BadRequest, post(origin, token, "application/json", null));
-            var latin1 = game.Send(HttpMethod.Post, "/api/alerts/settings", null, r => {
-                r.Headers.Add("Origin", origin); r.Headers.Add("X-Wayfinder-Token", token); r.Headers.Add("X-Wayfinder-Request", Guid.NewGuid().ToString());
-                r.Content = new ByteArrayContent(new byte[] { (byte)'{', 0xf6, (byte)'}' }); r.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            });
-            Assert.Equal(HttpStatusCode.InternalServerError, latin1.StatusCode);
+            byte[] empty = { (byte)'{', (byte)'}' }, latin1 = { (byte)'{', 0xf6, (byte)'}' };
+            Assert.Equal(HttpStatusCode.Forbidden, post("https://elsewhere.example", token, "application/json", Guid.NewGuid().ToString(), empty));
+            Assert.Equal(HttpStatusCode.Forbidden, post(origin, null, "application/json", Guid.NewGuid().ToString(), empty));
+            Assert.Equal(HttpStatusCode.UnsupportedMediaType, post(origin, token, "text/plain", Guid.NewGuid().ToString(), empty));
+            Assert.Equal(HttpStatusCode.BadRequest, post(origin, token, "application/json", null, empty));
+            Assert.Equal(HttpStatusCode.InternalServerError, post(origin, token, "application/json", Guid.NewGuid().ToString(), latin1));
             Assert.Equal(HttpStatusCode.MethodNotAllowed, game.Send(HttpMethod.Get, "/api/pins/import").StatusCode);
             var options = game.Send(HttpMethod.Options, "/api/pins/import", null, r => r.Headers.Add("Origin", origin));
             Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
