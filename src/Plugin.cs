@@ -110,11 +110,11 @@ namespace ValheimWayfinder {
             nextHudAlert = 0;
             nextLeviathanScan = 0;
             alertRevision++;
-            Tuple<string, string> ignored;
+            Tuple<string, string> drained;
             // Each drained request becomes lastRequest with a rejection message, so a polling map
             // sees its save refused instead of waiting forever.
-            while (alertSettingsQueue.TryDequeue(out ignored)) {
-                alertLastRequest = ignored.Item1;
+            while (alertSettingsQueue.TryDequeue(out drained)) {
+                alertLastRequest = drained.Item1;
                 alertSettingsError = "The active world or character changed. Save again.";
             }
             PublishAlerts();
@@ -182,8 +182,8 @@ namespace ValheimWayfinder {
             // Prefers the network object id, read directly or from the view's ZDO. An id of 0
             // means none, and the fallback instance id is valid only while the object stays
             // loaded.
-            object z = Call(character, "GetZDOID") ?? Read(Call(Read(character, "m_nview"), "GetZDO"), "m_uid");
-            if (z != null && Convert.ToUInt32(Read(z, "ID") ?? 0u) != 0) return Convert.ToString(z, CultureInfo.InvariantCulture);
+            object uid = Call(character, "GetZDOID") ?? Read(Call(Read(character, "m_nview"), "GetZDO"), "m_uid");
+            if (uid != null && Convert.ToUInt32(Read(uid, "ID") ?? 0u) != 0) return Convert.ToString(uid, CultureInfo.InvariantCulture);
             return "loaded:" + ((UnityEngine.Object)character).GetInstanceID().ToString(CultureInfo.InvariantCulture);
         }
         private AlertSighting CreatureSighting(Component c, string prefab, string name, bool animal, bool tamed, int level, float distance) {
@@ -210,14 +210,14 @@ namespace ValheimWayfinder {
                 object r = Call(manager, "GetCurrentRandomEvent");
                 if (manager == null) alertError = "Raid event feed is unavailable.";
                 if (r != null) {
-                    float rt = Convert.ToSingle(Read(r, "m_time") ?? 0f);
+                    float raidTime = Convert.ToSingle(Read(r, "m_time") ?? 0f);
                     // A new raid number is taken when the event object changes or its timer falls
                     // back by more than half a second, as when a raid restarts (40 s, then 2 s). A
                     // continuing raid keeps the same "raid:N" id, so the detector does not report
                     // it twice.
-                    if (r != observedRaid || rt < observedRaidTime - 0.5f) raidSequence++;
+                    if (r != observedRaid || raidTime < observedRaidTime - 0.5f) raidSequence++;
                     observedRaid = r;
-                    observedRaidTime = rt;
+                    observedRaidTime = raidTime;
                     MethodInfo area = manager.GetType().GetMethod("IsInsideRandomEventArea", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { r.GetType(), typeof(Vector3) }, null);
                     if (area == null) throw new MissingMethodException("Raid area query unavailable.");
                     // The player counts as inside only when the current event is also the active
@@ -229,10 +229,10 @@ namespace ValheimWayfinder {
                             string prefab = AlertText(Convert.ToString(Read(r, "m_name")));
                             string title = AlertText(Convert.ToString(Read(r, "m_startMessage")));
                             if (title.Length == 0 || title.StartsWith("$")) title = "Raid: " + prefab.Replace('_', ' ');
-                            Vector3 player0 = player.transform.position;
+                            Vector3 origin = player.transform.position;
                             // Distance is horizontal only, matching how creature distances are
                             // measured.
-                            var a = new AlertSighting { Id = "raid:" + raidSequence, Kind = "raid", Prefab = prefab, Name = title, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt((player0.x - p.x) * (player0.x - p.x) + (player0.z - p.z) * (player0.z - p.z)) };
+                            var a = new AlertSighting { Id = "raid:" + raidSequence, Kind = "raid", Prefab = prefab, Name = title, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt((origin.x - p.x) * (origin.x - p.x) + (origin.z - p.z) * (origin.z - p.z)) };
                             sightings.Add(a);
                             alertRaidJson = "{\"name\":" + Q(title) + ",\"x\":" + N(p.x) + ",\"z\":" + N(p.z) + "}";
                         }
@@ -341,9 +341,9 @@ namespace ValheimWayfinder {
                 Component boat = obj as Component;
                 if (!(bool)boat || !boat.gameObject.activeInHierarchy) continue;
                 Vector3 p = boat.transform.position;
-                float ex = p.x - origin.x, ez = p.z - origin.z;
+                float dx = p.x - origin.x, dz = p.z - origin.z;
                 // 160000 is 400 m squared, measured horizontally.
-                if (!VisibilityBook.Point(p.x, p.z) || ex * ex + ez * ez > 160000f) continue;
+                if (!VisibilityBook.Point(p.x, p.z) || dx * dx + dz * dz > 160000f) continue;
                 // At most 128 boats are processed per scan; the limit is reported in
                 // visibilityError.
                 if (++count > 128) {
@@ -366,7 +366,7 @@ namespace ValheimWayfinder {
                 if (float.IsNaN(heading) || float.IsInfinity(heading)) heading = 0;
                 var loaded = new Observation { id = id, kind = "boat", prefab = prefab, name = BoatName(prefab), x = p.x, y = p.y, z = p.z, health = health, heading = heading, speed = speed, aboard = aboard, damageAt = reading.DamageAt, damageDrop = reading.Drop };
                 observationBook.Observe(loaded, UtcNow());
-                if (reading.Notice != null) alerts.Add(new AlertSighting { Id = "boat:" + ++boatNoticeSequence, Kind = "boat", Name = loaded.name + " · " + reading.Notice, Prefab = prefab, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt(ex * ex + ez * ez) });
+                if (reading.Notice != null) alerts.Add(new AlertSighting { Id = "boat:" + ++boatNoticeSequence, Kind = "boat", Name = loaded.name + " · " + reading.Notice, Prefab = prefab, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt(dx * dx + dz * dz) });
                 // ScanSailing runs just before ScanBoats and rebuilds sailingState, so the aboard
                 // boat id set here lasts until the next scan.
                 if (aboard) sailingState.boatId = id;
@@ -479,10 +479,10 @@ namespace ValheimWayfinder {
             if (!Guid.TryParse(c.Request.Headers["X-Wayfinder-Request"], out requestId)) { JsonReply(c, 400, "{\"error\":\"A unique import request ID is required.\"}"); return true; }
             string body;
             using (var reader = new StreamReader(c.Request.InputStream, new UTF8Encoding(false, true))) body = reader.ReadToEnd();
-            string id2 = requestId.ToString("N");
+            string jobId = requestId.ToString("N");
             // Request IDs make imports idempotent. A retry with the same ID and body gets the
             // existing job's result; the same ID with a different body gets 409.
-            if (pinJobs.TryGetValue(id2, out PinJob job)) {
+            if (pinJobs.TryGetValue(jobId, out PinJob job)) {
                 if (job.Body != body) JsonReply(c, 409, "{\"error\":\"Request ID was reused for a different batch.\"}");
                 else JsonReply(c, 202, job.Result);
                 return true;
@@ -491,11 +491,11 @@ namespace ValheimWayfinder {
             // Once 32 jobs are kept, up to 16 finished jobs are dropped. Jobs whose result still
             // says "queued" are always kept so their pollers can find them.
             if (pinJobs.Count >= 32) foreach (var old in pinJobs.Where(p => !p.Value.Result.Contains("\"queued\"")).Take(16).Select(p => p.Key).ToArray()) pinJobs.TryRemove(old, out _);
-            PinJob next = new PinJob { Id = id2, Body = body, Result = "{\"id\":" + Q(id2) + ",\"status\":\"queued\"}" };
+            PinJob next = new PinJob { Id = jobId, Body = body, Result = "{\"id\":" + Q(jobId) + ",\"status\":\"queued\"}" };
             // If two requests with the same ID race, only the one that wins TryAdd is queued. Both
             // reply with the stored job's result.
-            if (pinJobs.TryAdd(id2, next)) pinQueue.Enqueue(next);
-            JsonReply(c, 202, pinJobs[id2].Result);
+            if (pinJobs.TryAdd(jobId, next)) pinQueue.Enqueue(next);
+            JsonReply(c, 202, pinJobs[jobId].Result);
             return true;
         }
         private void RejectPendingPins(string reason) {
@@ -540,11 +540,11 @@ namespace ValheimWayfinder {
                 // Only pins with m_save set are indexed, keyed by name, icon name and floored x/z.
                 // Unsaved pins therefore never block an import.
                 Action<object> remember = pin => { if (!(Read(pin, "m_save") is bool save && save) || !(Read(pin, "m_pos") is Vector3 pos)) return; string n = Convert.ToString(Read(pin, "m_name")), t = Convert.ToString(Read(pin, "m_type")); var k = Tuple.Create(n, t, (int)Math.Floor(pos.x), (int)Math.Floor(pos.z)); if (!seen.TryGetValue(k, out List<Vector3> l)) seen[k] = l = new List<Vector3>(); l.Add(pos); };
-                var ps0 = addPin.GetParameters();
+                var addPinParameters = addPin.GetParameters();
                 foreach (var o in existing) remember(o);
                 foreach (var p in batch.pins) {
                     string name = PinName(p.name), icon = PinIcon(p.type);
-                    object iconObject = Enum.Parse(ps0[1].ParameterType, icon);
+                    object iconObject = Enum.Parse(addPinParameters[1].ParameterType, icon);
                     float x = (float)p.position[0], z = (float)p.position[1];
                     bool duplicate = false;
                     // A pin counts as a duplicate only with the same name and icon within 1 m.
@@ -554,9 +554,9 @@ namespace ValheimWayfinder {
                     for (int dx = -1; dx <= 1 && !duplicate; dx++) for (int dz = -1; dz <= 1 && !duplicate; dz++) if (seen.TryGetValue(Tuple.Create(name, icon, (int)Math.Floor(x) + dx, (int)Math.Floor(z) + dz), out List<Vector3> near)) duplicate = near.Any(pos => (pos.x - x) * (pos.x - x) + (pos.z - z) * (pos.z - z) <= 1);
                     if (duplicate) { skipped++; continue; }
                     try {
-                        object[] args = new object[ps0.Length];
+                        object[] args = new object[addPinParameters.Length];
                         args[0] = new Vector3(x, 0, z); args[1] = iconObject; args[2] = name; args[3] = true; args[4] = p.isChecked;
-                        for (int i = 5; i < args.Length; i++) args[i] = ps0[i].ParameterType.IsValueType ? Activator.CreateInstance(ps0[i].ParameterType) : null;
+                        for (int i = 5; i < args.Length; i++) args[i] = addPinParameters[i].ParameterType.IsValueType ? Activator.CreateInstance(addPinParameters[i].ParameterType) : null;
                         object pin = addPin.Invoke(minimap, args);
                         if (pin == null) throw new InvalidOperationException("Game refused a pin.");
                         // Added pins are indexed too, so duplicates within the same batch are
@@ -945,9 +945,9 @@ namespace ValheimWayfinder {
             int index = 0;
             // 30 is used when the zone system has no m_waterLevel.
             float water = 30f;
-            object world = Read(GameType("ZoneSystem"), "instance");
-            object water0 = Read(world, "m_waterLevel");
-            if (water0 != null) water = Convert.ToSingle(water0);
+            object zones = Read(GameType("ZoneSystem"), "instance");
+            object waterLevel = Read(zones, "m_waterLevel");
+            if (waterLevel != null) water = Convert.ToSingle(waterLevel);
 
             while (index < pixels.Length) {
                 // A newer generation (world change or unload) makes this ticket stale and ends the
@@ -1193,7 +1193,7 @@ namespace ValheimWayfinder {
                         if (float.IsNaN(h2) || h2 > 160000f) continue;
                         var hits = Read(c, "m_hitAreas") as System.Collections.IEnumerable;
                         bool havePiece = false;
-                        int mined = 0, total = 0;
+                        int remaining = 0, total = 0;
                         if (hits != null) foreach (object hit in hits) {
                             var collider = hit as Collider;
                             if (collider != null) {
@@ -1201,15 +1201,15 @@ namespace ValheimWayfinder {
                                 continue;
                             }
                             object value = Read(hit, "m_health");
-                            if (value is float fValue) {
+                            if (value is float health) {
                                 total++;
-                                if (fValue > 0) { havePiece = true; mined++; }
+                                if (health > 0) { havePiece = true; remaining++; }
                             }
                         }
                         // A deposit is depleted when the game says so or when it has sections and
                         // none has health left.
-                        bool all = Call(c, "AllDestroyed") as bool? == true || (total > 0 && mined == 0);
-                        ObserveResource(c, prefab, mineral, total > 0 ? mined : -1, total > 0 ? total : -1, all);
+                        bool depleted = Call(c, "AllDestroyed") as bool? == true || (total > 0 && remaining == 0);
+                        ObserveResource(c, prefab, mineral, total > 0 ? remaining : -1, total > 0 ? total : -1, depleted);
                         // Deposits whose hit areas have no live piece are still observed as
                         // depleted above but are left off the resource feed.
                         if (hits != null && !havePiece) continue;
@@ -1624,7 +1624,7 @@ namespace ValheimWayfinder {
             if (visibilityJobs.TryGetValue(key, out VisibilityJob old)) { JsonReply(c, old.Body == body ? 202 : 409, old.Body == body ? old.Result : "{\"error\":\"Request ID already used.\"}"); return true; }
             if (visibilityQueue.Count >= 4) { JsonReply(c, 429, "{\"error\":\"Command queue busy.\"}"); return true; }
             // At 32 remembered commands, up to 16 finished ones are evicted; queued ones stay.
-            if (visibilityJobs.Count >= 32) foreach (var old2 in visibilityJobs.Where(p => !p.Value.Result.Contains("\"queued\"")).Take(16).Select(p => p.Key).ToArray()) visibilityJobs.TryRemove(old2, out _);
+            if (visibilityJobs.Count >= 32) foreach (var finished in visibilityJobs.Where(p => !p.Value.Result.Contains("\"queued\"")).Take(16).Select(p => p.Key).ToArray()) visibilityJobs.TryRemove(finished, out _);
             var job = new VisibilityJob { Id = key, Body = body, Result = "{\"id\":" + Q(key) + ",\"status\":\"queued\"}" };
             if (visibilityJobs.TryAdd(key, job)) visibilityQueue.Enqueue(job);
             JsonReply(c, 202, visibilityJobs[key].Result);
