@@ -184,7 +184,7 @@ namespace ValheimWayfinder {
             // loaded.
             object uid = Call(character, "GetZDOID") ?? Read(Call(Read(character, "m_nview"), "GetZDO"), "m_uid");
             if (uid != null && Convert.ToUInt32(Read(uid, "ID") ?? 0u) != 0) return Convert.ToString(uid, CultureInfo.InvariantCulture);
-            return "loaded:" + ((UnityEngine.Object)character).GetInstanceID().ToString(CultureInfo.InvariantCulture);
+            return "loaded:" + character.GetInstanceID().ToString(CultureInfo.InvariantCulture);
         }
         private AlertSighting CreatureSighting(Component c, string prefab, string name, bool animal, bool tamed, int level, float distance) {
             // Only serpents, the four listed minibosses and animals can produce an alert; any
@@ -224,16 +224,14 @@ namespace ValheimWayfinder {
                     // one and the area test returns true.
                     bool inside = Call(manager, "GetActiveEvent") == r && area.Invoke(manager, new object[] { r, player.transform.position }) is bool insideArea && insideArea;
                     if (inside) {
-                        object rp = Read(r, "m_pos");
-                        if (rp is Vector3 p) {
+                        if (Read(r, "m_pos") is Vector3 p) {
                             string prefab = AlertText(Convert.ToString(Read(r, "m_name")));
                             string title = AlertText(Convert.ToString(Read(r, "m_startMessage")));
                             if (title.Length == 0 || title.StartsWith("$")) title = "Raid: " + prefab.Replace('_', ' ');
                             Vector3 origin = player.transform.position;
                             // Distance is horizontal only, matching how creature distances are
                             // measured.
-                            var a = new AlertSighting { Id = "raid:" + raidSequence, Kind = "raid", Prefab = prefab, Name = title, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt((origin.x - p.x) * (origin.x - p.x) + (origin.z - p.z) * (origin.z - p.z)) };
-                            sightings.Add(a);
+                            sightings.Add(new AlertSighting { Id = "raid:" + raidSequence, Kind = "raid", Prefab = prefab, Name = title, X = p.x, Y = p.y, Z = p.z, Distance = (float)Math.Sqrt((origin.x - p.x) * (origin.x - p.x) + (origin.z - p.z) * (origin.z - p.z)) });
                             alertRaidJson = "{\"name\":" + Q(title) + ",\"x\":" + N(p.x) + ",\"z\":" + N(p.z) + "}";
                         }
                     }
@@ -249,7 +247,7 @@ namespace ValheimWayfinder {
                     Type type = GameType("Leviathan");
                     if (type != null) foreach (var obj in UnityEngine.Object.FindObjectsByType(type, FindObjectsSortMode.None)) {
                         var c = obj as Component;
-                        if (!(bool)c || !c.gameObject.activeInHierarchy) continue;
+                        if (!c || !c.gameObject.activeInHierarchy) continue;
                         object left = Read(c, "m_left");
                         // Leviathans that have left are skipped.
                         if (left is bool && (bool)left) continue;
@@ -294,16 +292,15 @@ namespace ValheimWayfinder {
                     // Messages queued more than 12 s ago are discarded, and switches turned off
                     // after queuing are honoured here.
                     if (now - pendingHudAt < 12000 && settings.enabled && settings.inGame) {
-                        var item = current;
-                        string title = item.Kind == "animal" ? Math.Max(0, item.Level - 1) + "★ " + item.Name : item.Name;
-                        string msg = title + (item.Kind == "raid" ? "" : " nearby · " + Math.Round(item.Distance) + " m");
+                        string title = current.Kind == "animal" ? Math.Max(0, current.Level - 1) + "★ " + current.Name : current.Name;
+                        string msg = title + (current.Kind == "raid" ? "" : " nearby · " + Math.Round(current.Distance) + " m");
                         // With three fresh alerts at once the message ends "(+2 more in
                         // Wayfinder)".
                         if (pendingHudCount > 1) msg += " (+" + (pendingHudCount - 1) + " more in Wayfinder)";
                         try {
                             // Finds the five-parameter Message overload whose first parameter is
                             // an enum, and passes its "Center" value.
-                            MethodInfo hudMessage = ((object)player).GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).FirstOrDefault(m => m.Name == "Message" && m.GetParameters().Length == 5 && m.GetParameters()[0].ParameterType.IsEnum);
+                            MethodInfo hudMessage = player.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).FirstOrDefault(m => m.Name == "Message" && m.GetParameters().Length == 5 && m.GetParameters()[0].ParameterType.IsEnum);
                             if (hudMessage == null) throw new MissingMethodException("Player.Message");
                             var signature = hudMessage.GetParameters();
                             hudMessage.Invoke(player, new object[] { Enum.Parse(signature[0].ParameterType, "Center"), "Wayfinder: " + msg, 0, null, false });
@@ -339,7 +336,7 @@ namespace ValheimWayfinder {
             int count = 0;
             foreach (var obj in UnityEngine.Object.FindObjectsByType(shipType, FindObjectsSortMode.None)) {
                 Component boat = obj as Component;
-                if (!(bool)boat || !boat.gameObject.activeInHierarchy) continue;
+                if (!boat || !boat.gameObject.activeInHierarchy) continue;
                 Vector3 p = boat.transform.position;
                 float dx = p.x - origin.x, dz = p.z - origin.z;
                 // 160000 is 400 m squared, measured horizontally.
@@ -424,7 +421,7 @@ namespace ValheimWayfinder {
             var bounded = raw.Take(4097).ToArray();
             fishingTruncated = bounded.Length > 4096;
             var nearby = bounded.Take(4096)
-                .Where(f => (bool)f && f.gameObject.activeInHierarchy && Call(NetworkView(f), "IsValid") is bool valid && valid)
+                .Where(f => f && f.gameObject.activeInHierarchy && Call(NetworkView(f), "IsValid") is bool valid && valid)
                 .Select(f => new { fish = f, pos = f.transform.position })
                 .Where(f => VisibilityBook.Point(f.pos.x, f.pos.z) && !float.IsNaN(f.pos.y) && !float.IsInfinity(f.pos.y))
                 .Select(f => new { f.fish, f.pos, d = (f.pos.x - origin.x) * (f.pos.x - origin.x) + (f.pos.y - origin.y) * (f.pos.y - origin.y) + (f.pos.z - origin.z) * (f.pos.z - origin.z) })
@@ -1569,7 +1566,7 @@ namespace ValheimWayfinder {
             foreach (object zdo in zdos) {
                 // The book reference changes when the world does, so a scan started for one world
                 // stops instead of writing into another world's book.
-                if ((object)book != (object)observationBook) { serverIndex.indexing = false; yield break; }
+                if (book != observationBook) { serverIndex.indexing = false; yield break; }
                 try {
                     // Only records with a positive creator id are indexed as built pieces.
                     long creator = Convert.ToInt64(ZdoValue(zdo, "s_creator", "GetLong", 0L));
