@@ -340,7 +340,7 @@ namespace ValheimWayfinder {
                 Vector3 p = boat.transform.position;
                 float dx = p.x - origin.x, dz = p.z - origin.z;
                 // 160000 is 400 m squared, measured horizontally.
-                if (!VisibilityBook.Point(p.x, p.z) || dx * dx + dz * dz > 160000f) continue;
+                if (!VisibilityBook.InWorld(p.x, p.z) || dx * dx + dz * dz > 160000f) continue;
                 // At most 128 boats are processed per scan; the limit is reported in
                 // visibilityError.
                 if (++count > 128) {
@@ -423,7 +423,7 @@ namespace ValheimWayfinder {
             var nearby = bounded.Take(4096)
                 .Where(f => f && f.gameObject.activeInHierarchy && Call(NetworkView(f), "IsValid") is bool valid && valid)
                 .Select(f => new { fish = f, pos = f.transform.position })
-                .Where(f => VisibilityBook.Point(f.pos.x, f.pos.z) && !float.IsNaN(f.pos.y) && !float.IsInfinity(f.pos.y))
+                .Where(f => VisibilityBook.InWorld(f.pos.x, f.pos.z) && !float.IsNaN(f.pos.y) && !float.IsInfinity(f.pos.y))
                 .Select(f => new { f.fish, f.pos, d = (f.pos.x - origin.x) * (f.pos.x - origin.x) + (f.pos.y - origin.y) * (f.pos.y - origin.y) + (f.pos.z - origin.z) * (f.pos.z - origin.z) })
                 .Where(f => f.d <= 160000f)
                 .OrderBy(f => f.d)
@@ -1480,7 +1480,7 @@ namespace ValheimWayfinder {
                 string crewId = Convert.ToString(identity, CultureInfo.InvariantCulture); if (crewId == StableCreatureId(player)) continue;
                 var member = new CrewMember { id = crewId, name = AlertText(Convert.ToString(Read(raw, "m_name"))), x = p.x, z = p.z, source = "server-public" };
                 if (playersById.TryGetValue(crewId, out Component detail)) { member.conditionKnown = true; member.dead = Call(detail, "IsDead") is bool b && b; member.health = ReadHealth(detail); }
-                if (VisibilityBook.Point(member.x, member.z)) visibilityCrew.Add(member);
+                if (VisibilityBook.InWorld(member.x, member.z)) visibilityCrew.Add(member);
                 if (visibilityCrew.Count >= 100) break;
             }
             object chat = Read(GameType("Chat"), "instance");
@@ -1660,7 +1660,7 @@ namespace ValheimWayfinder {
                 } else if (command.action == "boatOptions") {
                     boatHudEnabled.Value = command.showBoatHud; boatDamageAlerts.Value = command.boatDamageAlerts;
                 } else if (command.action == "ping") {
-                    if (!VisibilityBook.Point(command.x, command.z)) throw new InvalidOperationException("Ping coordinates are outside the world.");
+                    if (!VisibilityBook.InWorld(command.x, command.z)) throw new InvalidOperationException("Ping coordinates are outside the world.");
                     // Pings are limited to one per two seconds; the timer is set only after a
                     // successful send.
                     if (Time.unscaledTime < nextSharedPing) throw new InvalidOperationException("Wait two seconds between shared pings.");
@@ -1677,7 +1677,7 @@ namespace ValheimWayfinder {
                     observationBook.Change(r, "reported", r.name, "Player marked this resource " + r.state + ".", "player-report", UtcNow());
                     SaveObservations();
                 } else if (command.action == "setCleared") {
-                    if (!VisibilityBook.Point(command.x, command.z) || string.IsNullOrWhiteSpace(command.name) || command.name.Length > 100 || string.IsNullOrWhiteSpace(command.prefab) || command.prefab.Length > 120) throw new InvalidOperationException("A valid dungeon and position are required.");
+                    if (!VisibilityBook.InWorld(command.x, command.z) || string.IsNullOrWhiteSpace(command.name) || command.name.Length > 100 || string.IsNullOrWhiteSpace(command.prefab) || command.prefab.Length > 120) throw new InvalidOperationException("A valid dungeon and position are required.");
                     // Coordinates round to the nearest metre (123.6 becomes 124), so repeat
                     // reports for the same spot update one record.
                     string id = "dungeon:" + command.prefab + ":" + Math.Floor(command.x + .5) + ":" + Math.Floor(command.z + .5);

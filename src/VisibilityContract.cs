@@ -29,5 +29,5 @@ namespace ValheimWayfinder {
         /// digits, '_', '*' and spaces. Radius must be 25–400 and cooldown 60–3600. x and z must
         /// lie inside the world bounds even when the anchor is not "point".
         /// </summary>
-        public bool Valid(){ return !string.IsNullOrWhiteSpace(id)&&id.Length<=64&&!string.IsNullOrWhiteSpace(name)&&name.Length<=80&&new[]{"creature","baseDamage","fuelLow","portalDisconnected","resourcePresent"}.Contains(kind)&&new[]{"player","point","ship"}.Contains(anchor)&&pattern!=null&&pattern.Length<=100&&pattern.All(c=>char.IsLetterOrDigit(c)||c=='_'||c=='*'||c==' ')&&minStars>=0&&minStars<=20&&radius>=25&&radius<=400&&cooldown>=60&&cooldown<=3600&&VisibilityBook.Point(x,z)&&!float.IsNaN(threshold)&&threshold>=0&&threshold<=1; } }
+        public bool Valid(){ return !string.IsNullOrWhiteSpace(id)&&id.Length<=64&&!string.IsNullOrWhiteSpace(name)&&name.Length<=80&&new[]{"creature","baseDamage","fuelLow","portalDisconnected","resourcePresent"}.Contains(kind)&&new[]{"player","point","ship"}.Contains(anchor)&&pattern!=null&&pattern.Length<=100&&pattern.All(c=>char.IsLetterOrDigit(c)||c=='_'||c=='*'||c==' ')&&minStars>=0&&minStars<=20&&radius>=25&&radius<=400&&cooldown>=60&&cooldown<=3600&&VisibilityBook.InWorld(x,z)&&!float.IsNaN(threshold)&&threshold>=0&&threshold<=1; } }
 }
